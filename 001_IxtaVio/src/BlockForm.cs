@@ -82,11 +82,11 @@ namespace IxtaVio
                 this.blockInfoList.Add(
                     new BlockInfo(
                         dialog.FileName,
-                        BlockStatus.Allow,
-                        BlockStatus.Allow,
-                        BlockStatus.Allow,
-                        BlockStatus.Allow,
-                        BlockStatus.Allow));
+                        BlockStatus.ALLOW,
+                        BlockStatus.ALLOW,
+                        BlockStatus.ALLOW,
+                        BlockStatus.ALLOW,
+                        BlockStatus.ALLOW));
                 currencyManager.Refresh();
                 currencyManager.Position = currencyManager.Count;
             }

@@ -26,7 +26,7 @@ namespace IxtaVio
         }
 
         BlockStatus blockStatus;
-        [Browsable(true), Bindable(true), EditorBrowsable(EditorBrowsableState.Advanced), DefaultValue(BlockStatus.Ask)]
+        [Browsable(true), Bindable(true), EditorBrowsable(EditorBrowsableState.Advanced), DefaultValue(BlockStatus.ASK)]
         public BlockStatus BlockStatus
         {
             get { return blockStatus; }
@@ -40,13 +40,13 @@ namespace IxtaVio
 
                 switch (value)
                 {
-                    case BlockStatus.Allow:
+                    case BlockStatus.ALLOW:
                         allowRadioButton.Checked = true;
                         break;
-                    case BlockStatus.Ask:
+                    case BlockStatus.ASK:
                         askRadioButton.Checked = true;
                         break;
-                    case BlockStatus.Deny:
+                    case BlockStatus.BLOCK:
                         denyRadioButton.Checked = true;
                         break;
                 }
@@ -69,7 +69,7 @@ namespace IxtaVio
         {
             if (this.askRadioButton.Checked)
             {
-                this.BlockStatus = BlockStatus.Ask;
+                this.BlockStatus = BlockStatus.ASK;
             }
         }
 
@@ -77,7 +77,7 @@ namespace IxtaVio
         {
             if (this.denyRadioButton.Checked)
             {
-                this.BlockStatus = BlockStatus.Deny;
+                this.BlockStatus = BlockStatus.BLOCK;
             }
         }
 
@@ -85,7 +85,7 @@ namespace IxtaVio
         {
             if (this.allowRadioButton.Checked)
             {
-                this.BlockStatus = BlockStatus.Allow;
+                this.BlockStatus = BlockStatus.ALLOW;
             }
         }
 

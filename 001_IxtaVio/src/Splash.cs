@@ -41,11 +41,16 @@ namespace IxtaVio
 
         public new void Close()
         {
+            // The splash is created on its own thread; it may not be there yet.
+            while (splashInstance == null || !splashInstance.IsHandleCreated)
+                Thread.Sleep(10);
+
             lock (lockObject)
             {
                 try
                 {
-                    ((Form)splashInstance).Close();
+                    // Closed on the splash's own thread, the one that runs it.
+                    splashInstance.Invoke(new MethodInvoker(((Form)splashInstance).Close));
                 }
                 catch
                 {

@@ -1,0 +1,7 @@
+namespace IxtaVio
+{
+    public enum BorderStyle
+    {
+        On
+    }
+}

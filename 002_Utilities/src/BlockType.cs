@@ -1,0 +1,8 @@
+namespace Utilities
+{
+    public enum BlockType
+    {
+        DRIVER,
+        CLASSDRIVER
+    }
+}
