@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -28,7 +29,24 @@ namespace IxtaVio.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Temp, "data"));
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", RegistryPath);
             Program.Settings = new Settings();
+
+            // Mono ends a message loop without a form by a quit message to the window of the
+            // thread that first used Windows Forms, so the program's loop runs on that thread.
+            ManualResetEvent ready = new ManualResetEvent(false);
+            Thread ui = new Thread(() =>
+            {
+                IntPtr handle = new Control().Handle;
+                ready.Set();
+                foreach (Action job in UiJobs.GetConsumingEnumerable())
+                    job();
+            });
+            ui.IsBackground = true;
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            ready.WaitOne();
         }
+
+        internal static readonly BlockingCollection<Action> UiJobs = new BlockingCollection<Action>();
 
         protected static string NewFolder()
         {
@@ -84,7 +102,26 @@ namespace IxtaVio.Tests
             answered.Add(box);
             string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
             Click(box.Controls.OfType<Button>().First());
+            WaitClosed(box);
             return text;
+        }
+
+        /// <summary>Types a path into the next file dialog and opens it.</summary>
+        public static void ChooseFile(string path)
+        {
+            Form dialog = WaitForm<Form>(f => f.GetType().Name == "DialogForm");
+            Do(dialog, () =>
+            {
+                dialog.Controls.OfType<ComboBox>().Single(c => c.GetType() == typeof(ComboBox) && c.Text == "").Text = path;
+                dialog.Controls.OfType<Button>().Single(b => b.Text == "Open").PerformClick();
+            });
+        }
+
+        public static void WaitClosed(Form form)
+        {
+            for (int i = 0; i < 400 && form.Visible; i++)
+                Thread.Sleep(50);
+            Assert.False(form.Visible);
         }
 
         public static T Find<T>(Control parent, string name) where T : Control
@@ -170,18 +207,26 @@ namespace IxtaVio.Tests
     sealed class Tray : IDisposable
     {
         public readonly StandIn Service;
-        readonly Thread ui;
+        readonly ManualResetEvent ended = new ManualResetEvent(false);
 
         public Tray(string folder, string registryPath = null)
         {
             Service = new StandIn(folder, registryPath ?? Path.Combine(folder, "registry"));
             Program.TrayIcon = null;
-            ui = new Thread(Program.Run);
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
+            TestBase.UiJobs.Add(() =>
+            {
+                // A quit message left by the program before has no loop to end yet.
+                Application.DoEvents();
+                Program.Run();
+                ended.Set();
+            });
+            Connected = Service.WaitLine("client connected");
             for (int i = 0; i < 400 && Program.TrayIcon == null; i++)
                 Thread.Sleep(50);
         }
+
+        /// <summary>What the stand-in printed when the program connected.</summary>
+        public readonly string Connected;
 
         ContextMenuStrip Menu
         {
@@ -207,14 +252,14 @@ namespace IxtaVio.Tests
 
         public bool Ended(int milliseconds = 20000)
         {
-            return ui.Join(milliseconds);
+            return ended.WaitOne(milliseconds);
         }
 
         /// <summary>Stops the stand-in and waits until the program and its client are gone.</summary>
         public void Dispose()
         {
             Service.Dispose();
-            ui.Join(20000);
+            ended.WaitOne(20000);
             for (int i = 0; i < 400 && Program.client.isConnected(); i++)
                 Thread.Sleep(50);
             Thread.Sleep(500);

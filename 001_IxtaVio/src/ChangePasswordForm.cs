@@ -41,7 +41,8 @@ namespace IxtaVio
                 newHash = SHA512.ComputeHash(Encoding.ASCII.GetBytes(oldPasswordTextBox.Text + "saltvaluegoeshere"));
                 newPassword = Convert.ToBase64String(newHash);
 
-                if (newPassword != Program.Settings.Password)
+                // While no password is stored yet, a first one is set without an old one.
+                if (Program.Settings.Password != "" && newPassword != Program.Settings.Password)
                 {
                     MessageBox.Show("Invalid password",
                         "", MessageBoxButtons.OK, MessageBoxIcon.Error);
