@@ -77,19 +77,28 @@ namespace IxtaVio.Tests
     {
         static readonly HashSet<Form> answered = new HashSet<Form>();
 
+        /// <summary>An open form that matches, or null.</summary>
+        public static T OpenForm<T>(Func<T, bool> match = null) where T : Form
+        {
+            Form[] forms;
+            try { forms = Application.OpenForms.Cast<Form>().ToArray(); }
+            catch (InvalidOperationException) { return null; }
+            foreach (Form form in forms)
+            {
+                T t = form as T;
+                if (t != null && t.IsHandleCreated && t.Visible && !answered.Contains(t) && (match == null || match(t)))
+                    return t;
+            }
+            return null;
+        }
+
         public static T WaitForm<T>(Func<T, bool> match = null) where T : Form
         {
             for (int i = 0; i < 400; i++)
             {
-                Form[] forms;
-                try { forms = Application.OpenForms.Cast<Form>().ToArray(); }
-                catch (InvalidOperationException) { forms = new Form[0]; }
-                foreach (Form form in forms)
-                {
-                    T t = form as T;
-                    if (t != null && t.IsHandleCreated && t.Visible && !answered.Contains(t) && (match == null || match(t)))
-                        return t;
-                }
+                T form = OpenForm(match);
+                if (form != null)
+                    return form;
                 Thread.Sleep(50);
             }
             throw new TimeoutException("No " + typeof(T).Name + " was shown");

@@ -200,9 +200,13 @@ namespace IxtaVio
                     continue;
                 }
                 
-                // Every entry is assumed to lie in the system folder, even one that already holds
-                // a full path.
-                string filename = System.Environment.GetFolderPath(System.Environment.SpecialFolder.System) + "\\" + files[i];
+                // An entry without a drive marker is a file name in the system folder; one that
+                // holds ":\" is already a full path, as for Browser Helper Objects.
+                string filename = files[i];
+                if (!filename.Contains(":\\"))
+                {
+                    filename = System.Environment.GetFolderPath(System.Environment.SpecialFolder.System) + "\\" + filename;
+                }
                 filename = filename.ToLower();
 
                 List<BlockInfo> block_list;
@@ -405,13 +409,10 @@ namespace IxtaVio
         {
             string[] subkeys = Program.client.EnumKeys(key, false);
 
-            // Backup values in key
+            // Backup values in key; the empty-string entry is there even for a key without values.
+            root.Add(string.Empty, new Hashtable());
             if (subkeys != null)
             {
-                // The empty-string entry is created only when EnumKeys returns a value list; a key
-                // whose list is null has no such entry.
-                root.Add(string.Empty, new Hashtable());
-
                 foreach (string sub_key in subkeys)
                 {
                     object[] obj = new object[2];
@@ -442,7 +443,7 @@ namespace IxtaVio
 
         /// <summary>
         /// Walks a tree built by backupNode and writes each value to the trace output; it reads the
-        /// empty-string entry first, so the tree must have one at every level.
+        /// empty-string entry that backupNode gives every level.
         /// </summary>
         public void restoreNode(Hashtable root, string key)
         {

@@ -2,7 +2,8 @@
 // is not in this repo. It keeps the block list (saved with BlockInfo.SaveBlockInfo in its working
 // folder) and the autostart setting, answers the registry messages from Mono's file-kept registry
 // (MONO_REGISTRY_PATH), and takes commands on its standard input: "block <pid> <path>" asks the
-// client about a program, "kill" tells the client to quit. It prints a line for each message.
+// client about a program, "kill" tells the client to quit. It prints a line for each message, once
+// it has answered it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -134,11 +135,11 @@ namespace Service
                     RegistryKey key = hive.OpenSubKey(path);
                     string name = (string)serializer.Deserialize(memStream);
                     int id = (int)serializer.Deserialize(memStream);
-                    Console.WriteLine("read {0}\\{1}\\{2}", hive.Name, path, name);
                     if (data[0] == 7)
                         Send(Message(2, (key == null ? null : key.GetValue(name)) ?? "", id));
                     else
                         Send(Message(2, key == null ? RegistryValueKind.Unknown : key.GetValueKind(name), id));
+                    Console.WriteLine("read {0}\\{1}\\{2}", hive.Name, path, name);
                     break;
                 case 8:
                     key = Registry.LocalMachine.OpenSubKey((string)serializer.Deserialize(memStream), true);
@@ -161,8 +162,8 @@ namespace Service
                     key = Registry.LocalMachine.OpenSubKey(path);
                     bool subkeys = (bool)serializer.Deserialize(memStream);
                     id = (int)serializer.Deserialize(memStream);
-                    Console.WriteLine("enumerate {0} {1}", path, subkeys ? "subkeys" : "values");
                     Send(Message(3, key == null ? new string[0] : subkeys ? key.GetSubKeyNames() : key.GetValueNames(), id));
+                    Console.WriteLine("enumerate {0} {1}", path, subkeys ? "subkeys" : "values");
                     break;
                 case 12:
                     Console.WriteLine("desktop switch {0}", data[1] != 0);
