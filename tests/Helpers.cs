@@ -191,12 +191,6 @@ namespace IxtaVio.Tests
             throw new TimeoutException("The stand-in did not print " + start + "; it printed:\n" + string.Join("\n", lines));
         }
 
-        public bool Printed(string start)
-        {
-            lock (lines)
-                return lines.Any(l => l.StartsWith(start));
-        }
-
         public void Send(string command)
         {
             process.StandardInput.WriteLine(command);
