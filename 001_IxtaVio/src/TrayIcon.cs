@@ -16,6 +16,8 @@ namespace IxtaVio
         private NotifyIcon notifyIcon;
         internal ContextMenuStrip menu;
         private ToolStripMenuItem autostartMenuItem;
+        private SynchronizationContext context;
+        private Thread thread;
 
         public TrayIcon()
         {
@@ -26,6 +28,8 @@ namespace IxtaVio
             menu.Items.Add("Change Password...", null, new EventHandler(changePasswordMenuItem_Click));
             menu.Items.Add("Exit", null, new EventHandler(exitMenuItem_Click));
             menu.Opening += new System.ComponentModel.CancelEventHandler(menu_Opening);
+            context = SynchronizationContext.Current;
+            thread = Thread.CurrentThread;
 
             notifyIcon = new NotifyIcon();
             // A placeholder icon.
@@ -97,10 +101,16 @@ namespace IxtaVio
         }
 
         /// <summary>
-        /// Removes the icon and ends the message loop, so the program ends.
+        /// Removes the icon and ends the message loop, so the program ends: on the thread that
+        /// made the tray, whichever thread asks.
         /// </summary>
         public void DoShutdown(object state)
         {
+            if (Thread.CurrentThread != thread)
+            {
+                context.Post(DoShutdown, state);
+                return;
+            }
             notifyIcon.Visible = false;
             Application.Exit();
         }
