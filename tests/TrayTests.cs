@@ -122,6 +122,8 @@ namespace IxtaVio.Tests
                 Ui.WaitClosed(form);
                 string stored = Program.Settings.Password;
                 Assert.NotEqual("", stored);
+                // The next start reads the settings again.
+                Program.Settings = new Settings();
 
                 tray.Click("Change Password...");
                 form = Ui.WaitForm<ChangePasswordForm>();

@@ -220,7 +220,7 @@ namespace IxtaVio
 				config.AppSettings.Settings.Add(new KeyValueConfigurationElement("passwordProtected", passwordProtected.ToString()));
 			}
 			
-			config.Save(ConfigurationSaveMode.Minimal);
+			config.Save(ConfigurationSaveMode.Full);
 		}
 	}
 }
