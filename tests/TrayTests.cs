@@ -24,7 +24,7 @@ namespace IxtaVio.Tests
             string folder = NewFolder();
             string added = Path.Combine(folder, "added.exe");
             File.WriteAllText(added, "");
-            SaveRules(folder, Rule(@"C:\removed.exe", BlockStatus.ALLOW), Rule(@"C:\denied.exe", BlockStatus.ALLOW));
+            SaveRules(folder, Rule(@"C:\denied.exe", BlockStatus.ALLOW), Rule(@"C:\removed.exe", BlockStatus.ALLOW));
 
             using (Tray tray = new Tray(folder))
             {
@@ -38,7 +38,7 @@ namespace IxtaVio.Tests
                 Assert.Equal("You must choose an item to remove", Ui.AnswerMessageBox());
                 Assert.Equal(2, form.BlockInfoList.Count);
 
-                Ui.Do(form, () => { list.SelectedIndex = 0; remove.PerformClick(); });
+                Ui.Do(form, () => { list.SelectedIndex = 1; remove.PerformClick(); });
                 Ui.Click(Ui.Find<Button>(form, "addButton"));
                 Ui.ChooseFile(added);
                 RadioButton deny = Ui.Find<RadioButton>(Ui.Find<BlockRadioControl>(form, "hookRadioController"), "denyRadioButton");

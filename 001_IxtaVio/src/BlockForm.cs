@@ -68,7 +68,9 @@ namespace IxtaVio
 
                 return;
             }
-            currencyManager.RemoveAt(currencyManager.Position);
+            // The position moves back before the item goes: Mono's CurrencyManager would keep
+            // the position of a removed last item, and Refresh reads it.
+            currencyManager.RemoveAt(currencyManager.Position--);
             currencyManager.Refresh();
         }
 
