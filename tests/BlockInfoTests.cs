@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading.Tasks;
 using Utilities;
 using Xunit;
 
@@ -9,6 +12,8 @@ namespace IxtaVio.Tests
 {
     public class BlockInfoTests : TestBase
     {
+        // Held open until the tests end, so that the client's read thread waits on it.
+        static TcpClient service;
         [Serializable]
         class OtherInfo : BlockInfo
         {
@@ -43,6 +48,28 @@ namespace IxtaVio.Tests
             {
                 Environment.CurrentDirectory = current;
             }
+        }
+
+        [Fact]
+        public void AServedListOfOtherTypesIsRefused()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 16478);
+            listener.Start();
+            Client client = new Client();
+            service = listener.AcceptTcpClient();
+            listener.Stop();
+
+            Task<List<BlockInfo>> served = Task.Run(() => client.GetBlockList());
+            byte[] request = client.convertStringToBinary(new StreamReader(service.GetStream()).ReadLine());
+            MemoryStream message = new MemoryStream();
+            message.WriteByte(0);
+            new BinaryFormatter().Serialize(message, new List<BlockInfo> { new OtherInfo() });
+            new BinaryFormatter().Serialize(message, BitConverter.ToInt32(request, 1));
+            StreamWriter writer = new StreamWriter(service.GetStream());
+            writer.WriteLine(BitConverter.ToString(message.ToArray()).Replace("-", ""));
+            writer.Flush();
+
+            Assert.Null(served.Result);
         }
     }
 }

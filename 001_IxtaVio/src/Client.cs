@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using System.Net.Sockets;
@@ -142,6 +143,7 @@ namespace IxtaVio
                             Array.Copy(data, 1, blockData, 0, blockData.Length);
 
                             BinaryFormatter serializer = new BinaryFormatter();
+                            serializer.Binder = new MessageBinder();
                             MemoryStream memStream = new MemoryStream();
 
                             memStream.Write(blockData, 0, blockData.Length);
@@ -167,6 +169,7 @@ namespace IxtaVio
                             memStream.Seek(0, SeekOrigin.Begin);
 
                             BinaryFormatter serializer = new BinaryFormatter();
+                            serializer.Binder = new MessageBinder();
                             bool autobit = (bool)serializer.Deserialize(memStream);
                             int hashtableid = (int)serializer.Deserialize(memStream);
                             memStream.Close();
@@ -189,6 +192,7 @@ namespace IxtaVio
                             memStream.Seek(0, SeekOrigin.Begin);
 
                             BinaryFormatter serializer = new BinaryFormatter();
+                            serializer.Binder = new MessageBinder();
                             object result2 = serializer.Deserialize(memStream);
                             int hashid = (int)serializer.Deserialize(memStream);
 
@@ -209,6 +213,7 @@ namespace IxtaVio
                             memStream.Seek(0, SeekOrigin.Begin);
 
                             BinaryFormatter serializer = new BinaryFormatter();
+                            serializer.Binder = new MessageBinder();
                             string[] result3 = (string[])serializer.Deserialize(memStream);
                             int hashid = (int)serializer.Deserialize(memStream);
                             enumKeyHashtable[hashid] = result3;
@@ -246,6 +251,7 @@ namespace IxtaVio
                             memStream.Seek(0, SeekOrigin.Begin);
 
                             BinaryFormatter serializer = new BinaryFormatter();
+                            serializer.Binder = new MessageBinder();
                             BlockRequest blockRequest = (BlockRequest)serializer.Deserialize(memStream);
                             memStream.Close();
 
@@ -951,6 +957,20 @@ namespace IxtaVio
 
         public void ExitOnDisconnect(bool state) {
             exitOnDisconnect = state;
+        }
+
+        // Only the types of the service's messages may be read from the connection.
+        private sealed class MessageBinder : SerializationBinder
+        {
+            private static readonly Type[] allowedTypes = { typeof(List<BlockInfo>), typeof(BlockInfo), typeof(BlockInfo[]), typeof(BlockStatus), typeof(BlockRequest), typeof(BlockType), typeof(int), typeof(long), typeof(bool), typeof(RegistryValueKind) };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName, false);
+                if (type == null || Array.IndexOf(allowedTypes, type) < 0)
+                    throw new SerializationException("Unexpected type in a message: " + typeName);
+                return type;
+            }
         }
 
     }
