@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows.Forms;
 using Utilities;
 using Xunit;
@@ -98,7 +101,7 @@ namespace IxtaVio.Tests
             }
         }
 
-        static string ChangePassword(ChangePasswordForm form, string old, string password, string confirm)
+        static string ChangePassword(ChangePasswordForm form, string old, string password, string confirm, bool refused = true)
         {
             Ui.Do(form, () =>
             {
@@ -107,7 +110,7 @@ namespace IxtaVio.Tests
                 Ui.Find<TextBox>(form, "confirmTextBox").Text = confirm;
             });
             Ui.Click(Ui.Find<Button>(form, "okButton"));
-            return old == "" ? null : Ui.AnswerMessageBox();
+            return refused ? Ui.AnswerMessageBox() : null;
         }
 
         [Fact]
@@ -118,7 +121,7 @@ namespace IxtaVio.Tests
             {
                 tray.Click("Change Password...");
                 ChangePasswordForm form = Ui.WaitForm<ChangePasswordForm>();
-                ChangePassword(form, "", "first1", "first1");
+                ChangePassword(form, "", "first1", "first1", false);
                 Ui.WaitClosed(form);
                 string stored = Program.Settings.Password;
                 Assert.NotEqual("", stored);
@@ -134,6 +137,16 @@ namespace IxtaVio.Tests
                 Ui.Click(Ui.Find<Button>(form, "cancelButton"));
                 Ui.WaitClosed(form);
                 Assert.Equal(stored, new Settings().Password);
+
+                // A password stored before, as a single SHA-512, is still known, and is stored
+                // again with a salt of its own.
+                string unsalted = Convert.ToBase64String(new SHA512Managed().ComputeHash(Encoding.ASCII.GetBytes("first1saltvaluegoeshere")));
+                Program.Settings.Password = unsalted;
+                tray.Click("Change Password...");
+                form = Ui.WaitForm<ChangePasswordForm>();
+                ChangePassword(form, "first1", "first1", "first1", false);
+                Ui.WaitClosed(form);
+                Assert.NotEqual(unsalted, Program.Settings.Password);
             }
         }
 

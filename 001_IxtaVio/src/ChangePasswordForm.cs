@@ -40,6 +40,10 @@ namespace IxtaVio
             {
                 newHash = SHA512.ComputeHash(Encoding.ASCII.GetBytes(oldPasswordTextBox.Text + "saltvaluegoeshere"));
                 newPassword = Convert.ToBase64String(newHash);
+                // A password stored with a salt of its own is checked with that salt; one stored
+                // before that is the single SHA-512 above.
+                if (Program.Settings.Password.Contains(":"))
+                    newPassword = HashPassword(oldPasswordTextBox.Text, Program.Settings.Password.Split(':')[0]);
 
                 // While no password is stored yet, a first one is set without an old one.
                 if (Program.Settings.Password != "" && newPassword != Program.Settings.Password)
@@ -74,10 +78,21 @@ namespace IxtaVio
                     "", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
-            newHash = SHA512.ComputeHash(Encoding.ASCII.GetBytes(passwordTextBox.Text + "saltvaluegoeshere"));
-            newPassword = Convert.ToBase64String(newHash);
+            byte[] salt = new byte[16];
+            new RNGCryptoServiceProvider().GetBytes(salt);
+            newPassword = HashPassword(passwordTextBox.Text, Convert.ToBase64String(salt));
             Program.Settings.Password = newPassword;
             this.Close();
+        }
+
+        /// <summary>
+        /// A password is stored as its salt and its PBKDF2 hash (SHA-512), each in Base64, joined
+        /// by ':'.
+        /// </summary>
+        static string HashPassword(string password, string salt)
+        {
+            using (Rfc2898DeriveBytes pbkdf2 = new Rfc2898DeriveBytes(password, Convert.FromBase64String(salt), 210000, HashAlgorithmName.SHA512))
+                return salt + ":" + Convert.ToBase64String(pbkdf2.GetBytes(64));
         }
 
         private void cancelButton_Click(object sender, EventArgs e)
