@@ -1,6 +1,8 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace IxtaVio
 {
@@ -97,7 +99,7 @@ namespace IxtaVio
 				return proxyPassword;
 			}
 			set {
-				config.AppSettings.Settings["proxyPassword"].Value = value;
+				config.AppSettings.Settings["proxyPassword"].Value = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser));
 				config.Save(ConfigurationSaveMode.Minimal);
 				proxyPassword = value;
 			}
@@ -122,6 +124,20 @@ namespace IxtaVio
 				config.AppSettings.Settings["borderStyle"].Value = value.ToString();
 				config.Save(ConfigurationSaveMode.Minimal);
 				borderStyle = value;
+			}
+		}
+
+		// The proxy password is kept encrypted for the user; one saved before that is read as it stands.
+		private static string Unprotect(string value)
+		{
+			try {
+				return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(value), null, DataProtectionScope.CurrentUser));
+			}
+			catch(FormatException) {
+				return value;
+			}
+			catch(CryptographicException) {
+				return value;
 			}
 		}
 
@@ -194,7 +210,7 @@ namespace IxtaVio
 			
 			e = config.AppSettings.Settings["proxyPassword"];
 			if(e != null)
-				proxyPassword = e.Value;
+				proxyPassword = Unprotect(e.Value);
 			else
 				config.AppSettings.Settings.Add(new KeyValueConfigurationElement("proxyPassword", ""));
 			
