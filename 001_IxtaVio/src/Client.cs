@@ -277,6 +277,7 @@ namespace IxtaVio
             try {
                 tcpClient = new TcpClient("localhost", 16478);
                 if (!CheckConnected()) {
+                    tcpClient.Close();
                     tcpClient = null;
                     return false;
                 }
