@@ -64,7 +64,9 @@ namespace Utilities
                 return realPath;
 
             StringBuilder drivePath = new StringBuilder(250);
-            QueryDosDevice(driveLetter, drivePath, 250);
+            // A drive that the device query does not know keeps its name.
+            if (QueryDosDevice(driveLetter, drivePath, 250) == 0)
+                return realPath;
             // The drive name is swapped for the target QueryDosDevice returns, e.g. "C:" for a
             // name like "\Device\HarddiskVolume1", giving "\Device\HarddiskVolume1\app\x.exe".
             fullPath = fullPath.Replace(driveLetter, drivePath.ToString());
@@ -76,9 +78,15 @@ namespace Utilities
             // FileMode.Create truncates an existing file. The name is relative, so the file lands
             // in the current working directory.
             Stream SaveFileStream = new FileStream("MyApplicationData.dat", FileMode.Create);
-            IFormatter serializer = new BinaryFormatter();
-            serializer.Serialize(SaveFileStream, blockInfo);
-            SaveFileStream.Close();
+            try
+            {
+                IFormatter serializer = new BinaryFormatter();
+                serializer.Serialize(SaveFileStream, blockInfo);
+            }
+            finally
+            {
+                SaveFileStream.Close();
+            }
         }
 
         public static List<BlockInfo> LoadBlockInfo()
