@@ -14,6 +14,7 @@ namespace IxtaVio.Tests
     {
         // Held open until the tests end, so that the client's read thread waits on it.
         static TcpClient service;
+
         [Serializable]
         class OtherInfo : BlockInfo
         {
