@@ -1,6 +1,6 @@
 # make test: builds both parts, the stand-ins in stubs/ and the tests, then runs all the tests.
 # make run: starts the service stand-in, then the program (it ends at its licence check).
-BIN = 001_IxtaVio/bin/Debug/net48
+BIN = IxtaVio/bin/Debug/net48
 TESTBIN = tests/bin/Debug/net48
 SERVICE = $(CURDIR)/stubs/Service/bin/Debug/net48/Service.exe
 RUNDIR = stubs/run
