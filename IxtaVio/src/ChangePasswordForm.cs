@@ -30,16 +30,16 @@ namespace IxtaVio
             oldPasswordTextBox.Focus();
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void okButton_Click(object sender, EventArgs e)
         {
-            SHA512 SHA512 = new SHA512Managed();
-            byte[] newHash;
+            SHA512 sha512 = new SHA512Managed();
+            byte[] oldHash;
             string newPassword;
 
             try
             {
-                newHash = SHA512.ComputeHash(Encoding.ASCII.GetBytes(oldPasswordTextBox.Text + "saltvaluegoeshere"));
-                newPassword = Convert.ToBase64String(newHash);
+                oldHash = sha512.ComputeHash(Encoding.ASCII.GetBytes(oldPasswordTextBox.Text + "saltvaluegoeshere"));
+                newPassword = Convert.ToBase64String(oldHash);
                 // A password stored with a salt of its own is checked with that salt; one stored
                 // before that is the single SHA-512 above.
                 if (Program.Settings.Password.Contains(":"))
@@ -138,7 +138,7 @@ namespace IxtaVio
             this.okButton.TabIndex = 4;
             this.okButton.Text = "OK";
             this.okButton.UseVisualStyleBackColor = true;
-            this.okButton.Click += new EventHandler(this.button1_Click);
+            this.okButton.Click += new EventHandler(this.okButton_Click);
             // 
             // groupBox1
             // 
