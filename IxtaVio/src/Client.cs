@@ -30,15 +30,11 @@ namespace IxtaVio
         private Mutex getEnumKeyMutex;
         private Mutex commMutex;
 
-        private Hashtable blHashtable;
         private Hashtable blockListHashtable;
 
-        private Hashtable asHashtable;
         private Hashtable autoStartHashtable;
 
-        private Hashtable rkHashtable;
         private Hashtable readKeyHashTable;
-        private Hashtable ekHashtable;
         private Hashtable enumKeyHashtable;
 
         public byte[] convertStringToBinary(string data)
@@ -83,17 +79,13 @@ namespace IxtaVio
             getEnumKeyMutex = new Mutex();
             commMutex = new Mutex();
  
-            blHashtable = new Hashtable();
-            blockListHashtable = Hashtable.Synchronized(blHashtable);
+            blockListHashtable = Hashtable.Synchronized(new Hashtable());
 
-            asHashtable = new Hashtable();
-            autoStartHashtable = Hashtable.Synchronized(asHashtable);
+            autoStartHashtable = Hashtable.Synchronized(new Hashtable());
 
-            rkHashtable = new Hashtable();
-            readKeyHashTable = Hashtable.Synchronized(rkHashtable);
+            readKeyHashTable = Hashtable.Synchronized(new Hashtable());
 
-            ekHashtable = new Hashtable();
-            enumKeyHashtable = Hashtable.Synchronized(ekHashtable);
+            enumKeyHashtable = Hashtable.Synchronized(new Hashtable());
 
             Thread readThread = new Thread(new ThreadStart(this.readThread));
             readThread.IsBackground = true;
@@ -193,10 +185,10 @@ namespace IxtaVio
 
                             BinaryFormatter serializer = new BinaryFormatter();
                             serializer.Binder = new MessageBinder();
-                            object result2 = serializer.Deserialize(memStream);
+                            object keyValue = serializer.Deserialize(memStream);
                             int hashid = (int)serializer.Deserialize(memStream);
 
-                            readKeyHashTable[hashid] = result2;
+                            readKeyHashTable[hashid] = keyValue;
                         }
                         catch (Exception ex) {
                             Trace.WriteLine(ex.ToString());
@@ -214,9 +206,9 @@ namespace IxtaVio
 
                             BinaryFormatter serializer = new BinaryFormatter();
                             serializer.Binder = new MessageBinder();
-                            string[] result3 = (string[])serializer.Deserialize(memStream);
+                            string[] keyNames = (string[])serializer.Deserialize(memStream);
                             int hashid = (int)serializer.Deserialize(memStream);
-                            enumKeyHashtable[hashid] = result3;
+                            enumKeyHashtable[hashid] = keyNames;
                         }
                         catch (Exception ex) {
                             Trace.WriteLine(ex.ToString());
@@ -500,14 +492,14 @@ namespace IxtaVio
                 serializer.Serialize(memStream, blockInfoList);
 
                 byte[] data = memStream.GetBuffer();
-                byte[] newdata = new byte[data.Length + 1];
+                byte[] message = new byte[data.Length + 1];
 
-                Array.Copy(data, 0, newdata, 1, data.Length);
+                Array.Copy(data, 0, message, 1, data.Length);
 
-                newdata[0] = 3;
+                message[0] = 3;
 
                 memStream.Close();
-                SendData(newdata);
+                SendData(message);
             }
             catch (Exception ex)
             {
@@ -702,13 +694,13 @@ namespace IxtaVio
                 byte[] data = memStream.GetBuffer();
                 memStream.Close();
 
-                byte[] data2 = new byte[1 + data.Length];
+                byte[] message = new byte[1 + data.Length];
 
-                data2[0] = 7;
+                message[0] = 7;
 
-                Array.Copy(data, 0, data2, 1, data.Length);
+                Array.Copy(data, 0, message, 1, data.Length);
 
-                SendData(data2);
+                SendData(message);
 
                 for (int i = 0; i < 1000; i++)
                 {
@@ -772,13 +764,13 @@ namespace IxtaVio
                 byte[] data = memStream.GetBuffer();
                 memStream.Close();
 
-                byte[] data2 = new byte[1 + data.Length];
+                byte[] message = new byte[1 + data.Length];
 
-                data2[0] = 11;
+                message[0] = 11;
 
-                Array.Copy(data, 0, data2, 1, data.Length);
+                Array.Copy(data, 0, message, 1, data.Length);
 
-                SendData(data2);
+                SendData(message);
 
                 for (int i = 0; i < 1000; i++)
                 {
@@ -826,13 +818,13 @@ namespace IxtaVio
 
                 byte[] data = memStream.GetBuffer();
 
-                byte[] data2 = new byte[1 + data.Length];
+                byte[] message = new byte[1 + data.Length];
 
-                data2[0] = 8;
+                message[0] = 8;
 
-                Array.Copy(data, 0, data2, 1, data.Length);
+                Array.Copy(data, 0, message, 1, data.Length);
 
-                SendData(data2);
+                SendData(message);
             }
             catch (Exception ex)
             {
@@ -860,13 +852,13 @@ namespace IxtaVio
 
                 byte[] data = memStream.GetBuffer();
 
-                byte[] data2 = new byte[1 + data.Length];
+                byte[] message = new byte[1 + data.Length];
 
-                data2[0] = 9;
+                message[0] = 9;
 
-                Array.Copy(data, 0, data2, 1, data.Length);
+                Array.Copy(data, 0, message, 1, data.Length);
 
-                SendData(data2);
+                SendData(message);
             }
             catch (Exception ex)
             {
@@ -907,13 +899,13 @@ namespace IxtaVio
                 byte[] data = memStream.GetBuffer();
                 memStream.Close();
 
-                byte[] data2 = new byte[1 + data.Length];
+                byte[] message = new byte[1 + data.Length];
 
-                data2[0] = 10;
+                message[0] = 10;
 
-                Array.Copy(data, 0, data2, 1, data.Length);
+                Array.Copy(data, 0, message, 1, data.Length);
 
-                SendData(data2);
+                SendData(message);
 
                 for (int i = 0; i < 1000; i++)
                 {
