@@ -44,8 +44,8 @@ namespace IxtaVio
                 block_list = Program.client.GetBlockList();
             } while (block_list == null);
 
-            BlockRequest b = new BlockRequest(0, BlockType.DRIVER, filename);
-            BlockInfo newBlockInfo = new BlockInfo(b.imageName, BlockStatus.ASK, BlockStatus.ASK, BlockStatus.ASK, BlockStatus.ASK, BlockStatus.ASK);
+            BlockRequest blockRequest = new BlockRequest(0, BlockType.DRIVER, filename);
+            BlockInfo newBlockInfo = new BlockInfo(blockRequest.imageName, BlockStatus.ASK, BlockStatus.ASK, BlockStatus.ASK, BlockStatus.ASK, BlockStatus.ASK);
             // IndexOf relies on BlockInfo equality by image name; the five ASK states are only
             // filler for the lookup.
             int index = block_list.IndexOf(newBlockInfo);
@@ -77,7 +77,7 @@ namespace IxtaVio
             UACDialog.UACDialog dialog = new UACDialog.UACDialog();
             dialog.Screen = System.Windows.Forms.Screen.PrimaryScreen;
             dialog.UACDialogType = IxtaVio.UACDialog.UACDialogType.DriverBlock;
-            dialog.BlockRequest = b;
+            dialog.BlockRequest = blockRequest;
 
             bool oldState = false;
             // The screen saver is switched off while the modal dialog waits and the previous
@@ -216,8 +216,8 @@ namespace IxtaVio
                     block_list = Program.client.GetBlockList();
                 } while (block_list == null);
 
-                BlockRequest b = new BlockRequest(0, BlockType.DRIVER, filename);
-                BlockInfo newBlockInfo = new BlockInfo(b.imageName, BlockStatus.ASK, BlockStatus.ASK, BlockStatus.ASK, BlockStatus.ASK, BlockStatus.ASK);
+                BlockRequest blockRequest = new BlockRequest(0, BlockType.DRIVER, filename);
+                BlockInfo newBlockInfo = new BlockInfo(blockRequest.imageName, BlockStatus.ASK, BlockStatus.ASK, BlockStatus.ASK, BlockStatus.ASK, BlockStatus.ASK);
                 int index = block_list.IndexOf(newBlockInfo);
 
                 if (index != -1)
@@ -239,7 +239,7 @@ namespace IxtaVio
                 UACDialog.UACDialog dialog = new UACDialog.UACDialog();
                 dialog.Screen = System.Windows.Forms.Screen.PrimaryScreen;
                 dialog.UACDialogType = IxtaVio.UACDialog.UACDialogType.DriverBlock;
-                dialog.BlockRequest = b;
+                dialog.BlockRequest = blockRequest;
 
                 bool oldState = false;
                 SystemParametersInfo(SPI_GETSCREENSAVEACTIVE, 0, ref oldState, 0);
@@ -352,8 +352,8 @@ namespace IxtaVio
 
                                         Log.Info(LogType.FILE, "Got blocklist");
 
-                                        BlockRequest b = new BlockRequest(0, BlockType.CLASSDRIVER, filename);
-                                        BlockInfo newBlockInfo = new BlockInfo(b.imageName, BlockStatus.ASK, BlockStatus.ASK, BlockStatus.ASK, BlockStatus.ASK, BlockStatus.ASK);
+                                        BlockRequest blockRequest = new BlockRequest(0, BlockType.CLASSDRIVER, filename);
+                                        BlockInfo newBlockInfo = new BlockInfo(blockRequest.imageName, BlockStatus.ASK, BlockStatus.ASK, BlockStatus.ASK, BlockStatus.ASK, BlockStatus.ASK);
                                         int index = block_list.IndexOf(newBlockInfo);
 
                                         if (index != -1)
@@ -374,7 +374,7 @@ namespace IxtaVio
                                         UACDialog.UACDialog dialog = new UACDialog.UACDialog();
                                         dialog.Screen = System.Windows.Forms.Screen.PrimaryScreen;
                                         dialog.UACDialogType = IxtaVio.UACDialog.UACDialogType.DriverBlock;
-                                        dialog.BlockRequest = b;
+                                        dialog.BlockRequest = blockRequest;
 
                                         bool oldState = false;
                                         SystemParametersInfo(SPI_GETSCREENSAVEACTIVE, 0, ref oldState, 0);
@@ -430,13 +430,13 @@ namespace IxtaVio
             {
                 foreach (string subkey in subkeys)
                 {
-                    Hashtable temp = new Hashtable();
+                    Hashtable child = new Hashtable();
 
-                    backupNode(key + "\\" + subkey, ref temp);
+                    backupNode(key + "\\" + subkey, ref child);
 
                     // Add throws if a subkey name repeats or equals the empty string, since both
                     // share the table keyspace.
-                    root.Add(subkey, temp);
+                    root.Add(subkey, child);
                 }
             }
         }
