@@ -56,10 +56,9 @@ namespace Utilities
             if (System.Environment.OSVersion.Version.Major == 5 && System.Environment.OSVersion.Version.Minor < 1)
                 return realPath;
             
-            string fullPath = realPath;
             // The root with backslashes removed gives the DOS device name, e.g. "C:\app\x.exe"
             // gives "C:". A relative path has an empty root and is returned unchanged.
-            string driveLetter = Path.GetPathRoot(fullPath).Replace("\\", "");
+            string driveLetter = Path.GetPathRoot(realPath).Replace("\\", "");
             if (driveLetter.Length == 0)
                 return realPath;
 
@@ -69,8 +68,7 @@ namespace Utilities
                 return realPath;
             // The drive name is swapped for the target QueryDosDevice returns, e.g. "C:" for a
             // name like "\Device\HarddiskVolume1", giving "\Device\HarddiskVolume1\app\x.exe".
-            fullPath = fullPath.Replace(driveLetter, drivePath.ToString());
-            return fullPath;
+            return realPath.Replace(driveLetter, drivePath.ToString());
         }
 
         public static void SaveBlockInfo(List<BlockInfo> blockInfo)
